@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Windows;
 using WinFreshPro.Core;
-using WinFreshPro.Core.JunkEngine;
+using static WinFreshPro.Core.JunkEngine;
 
 namespace WinFreshPro.Views
 {

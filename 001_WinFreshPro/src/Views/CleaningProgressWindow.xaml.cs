@@ -1,6 +1,6 @@
 using System.Windows;
 using WinFreshPro.Core;
-using WinFreshPro.Core.JunkEngine;
+using static WinFreshPro.Core.JunkEngine;
 
 namespace WinFreshPro.Views
 {

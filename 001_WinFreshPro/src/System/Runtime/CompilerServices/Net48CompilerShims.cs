@@ -25,4 +25,6 @@ namespace System.Runtime.CompilerServices
     {
         public SetsRequiredMembersAttribute() { }
     }
+
+    internal static class IsExternalInit { }
 }
