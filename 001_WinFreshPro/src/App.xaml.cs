@@ -228,7 +228,7 @@ namespace WinFreshPro
                     if (!CurrentLicense.IsPro)
                     {
                         var sponsorClient = new PelralixSponsorClient();
-                        var sponsor = await sponsorClient.GetirAktifSponsorAsync(UygulamaKodu);
+                        var sponsor = await sponsorClient.GetirAktifSponsorAsync(UygulamaKodu, CurrentLicense.IsPro);
                         // Shown only for an active campaign with at least one image source: a
                         // media URL, a local path or Base64 data.
                         if (sponsor != null && sponsor.AktifKampanyaVarMi && (!string.IsNullOrWhiteSpace(sponsor.MedyaUrl) || !string.IsNullOrWhiteSpace(sponsor.YerelGorselYolu) || !string.IsNullOrWhiteSpace(sponsor.GorselBase64)))

@@ -54,7 +54,7 @@ namespace WinFreshPro.Views
                     DisplayName = a.DisplayName,
                     Version = a.Version,
                     Publisher = a.Publisher,
-                    SizeText = a.EstimatedSize > 0 ? Util.Human(a.EstimatedSize) : "—",
+                    SizeText = a.EstimatedSize > 0 ? Util.Human(a.EstimatedSize * 1024) : "—",
                     Entry = a,
                 }).ToList();
                 Nav.SetStatus($"{apps.Count} yüklü uygulama listelendi");

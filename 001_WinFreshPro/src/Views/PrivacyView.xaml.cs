@@ -67,7 +67,8 @@ public partial class PrivacyView : UserControl
             var results = await JunkEngine.ScanAllAsync(
                 rules,
                 () => Util.IsAdministrator,
-                progress);
+                progress,
+                System.Threading.CancellationToken.None);
             // Set before the finally runs SetBusy, so Clean is enabled only after a scan that
             // succeeded.
             _last = results;
@@ -102,7 +103,7 @@ public partial class PrivacyView : UserControl
         SetBusy(true);
         try
         {
-            var cleaned = await JunkEngine.CleanResultsAsync(selectedResults, dlg.Permanent, _ => { });
+            var cleaned = await JunkEngine.CleanResultsAsync(selectedResults, dlg.Permanent, _ => { }, System.Threading.CancellationToken.None);
             // Settings are reloaded so the total adds to the stored value, e.g. 1000 stored + 250
             // cleaned = 1250 bytes.
             var s = Util.LoadSettings();

@@ -89,7 +89,7 @@ public partial class RegView : UserControl
             // Progress is created on the UI thread, so its callback can update Nav; names are cut
             // to 60 characters plus "…".
             var progress = new Progress<(string M, int Done)>(t => Nav.SetStatus($"Düzeltme: {Trunc(t.M, 60)} ({t.Done}/{sel.Count})"));
-            var n = await RegEngine.FixAsync(sel, progress);
+            var n = await RegEngine.FixAsync(sel, progress, System.Threading.CancellationToken.None);
             Util.Log("REG", $"Düzeltme: {n}/{sel.Count}");
             
             // Tamamlandı bildirimi
