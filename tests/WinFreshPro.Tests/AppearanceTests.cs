@@ -70,6 +70,9 @@ namespace WinFreshPro.Tests
             Directory.CreateDirectory(userThemes);
             var custom = Path.Combine(userThemes, "Benim Temam.theme");
             File.WriteAllText(custom, "x");
+            var pack = Path.Combine(userThemes, "Doga", "Doga.theme");
+            Directory.CreateDirectory(Path.GetDirectoryName(pack)!);
+            File.WriteAllText(pack, "x");
 
             var oldWindir = Environment.GetEnvironmentVariable("WINDIR");
             Environment.SetEnvironmentVariable("WINDIR", windir);
@@ -83,13 +86,14 @@ namespace WinFreshPro.Tests
                 Assert.Equal(new[] { "a.PNG" }, walls.Where(w => w.IsCurrent).Select(w => w.FileName));
 
                 var themes = WallpaperEngine.GetInstalledThemes();
-                Assert.Equal(new[] { ("aero", aero), ("Benim Temam", custom) }, themes.Select(t => (t.Name, t.FilePath)));
+                Assert.Equal(new[] { ("aero", aero), ("Benim Temam", custom), ("Doga", pack) }.OrderBy(t => t.Item2), themes.Select(t => (t.Name, t.FilePath)).OrderBy(t => t.FilePath));
             }
             finally
             {
                 Environment.SetEnvironmentVariable("WINDIR", oldWindir);
                 Registry.CurrentUser.DeleteSubKeyTree(DesktopKey, false);
                 File.Delete(custom);
+                Directory.Delete(Path.GetDirectoryName(pack)!, true);
             }
         }
     }

@@ -27,6 +27,7 @@ namespace WinFreshPro.Tests
             // App Paths takes only absolute paths with a drive colon; on Linux a rooted path containing ':'.
             var appPath = Path.Combine(dir, "C:", "gone.exe");
             var uninstKey = "{" + tag + "}";
+            var clickOnceKey = "{C" + tag + "}";
             var cu = Registry.CurrentUser;
             try
             {
@@ -41,6 +42,13 @@ namespace WinFreshPro.Tests
                 {
                     k.SetValue("DisplayName", "Gone App");
                     k.SetValue("UninstallString", "\"" + Path.Combine(dir, "unins000.exe") + "\" /SILENT");
+                    k.Flush();
+                }
+                // Windows finds a bare program name on its search path, so this entry is not stale.
+                using (var k = cu.CreateSubKey(Uninstall + "\\" + clickOnceKey))
+                {
+                    k.SetValue("DisplayName", "ClickOnce App");
+                    k.SetValue("UninstallString", "rundll32.exe dfshim.dll,ShArpMaintain " + tag + ".application");
                     k.Flush();
                 }
 
@@ -84,7 +92,11 @@ namespace WinFreshPro.Tests
                     k?.DeleteValue(protectedValue, false);
                 }
                 using (var k = cu.OpenSubKey(AppPaths, true)) k?.DeleteSubKeyTree(appExe, false);
-                using (var k = cu.OpenSubKey(Uninstall, true)) k?.DeleteSubKeyTree(uninstKey, false);
+                using (var k = cu.OpenSubKey(Uninstall, true))
+                {
+                    k?.DeleteSubKeyTree(uninstKey, false);
+                    k?.DeleteSubKeyTree(clickOnceKey, false);
+                }
             }
         }
     }

@@ -58,7 +58,7 @@ namespace WinFreshPro.Tests
         }
 
         [Fact]
-        public async Task Refused_key_is_invalid_and_clears_stored_licence()
+        public async Task Refused_key_is_invalid_and_clears_only_the_stored_licence()
         {
             const string kod = "WINFRESH-TEST-LIC";
             PelralixTokenStorage.SaveEncrypted(kod, new PelralixLicenseInfo { LisansAnahtari = "ESKI-ANAHTAR", LisansTuru = "Pro" });
@@ -69,6 +69,9 @@ namespace WinFreshPro.Tests
             var red = await client.DogrulaAsync(kod, "1.1.0", "TEST-KEY");
             Assert.Equal((false, PelralixLicenseStatus.Reddedildi), (red.IsValid, red.Status));
             Assert.Equal("Bu test sunucusu lisans doğrulamaz: anahtar reddedildi.", red.Message);
+            // A wrong key typed in leaves the stored licence; the refused stored key clears it.
+            Assert.Equal("ESKI-ANAHTAR", PelralixTokenStorage.LoadDecrypted<PelralixLicenseInfo>(kod)?.LisansAnahtari);
+            Assert.Equal(PelralixLicenseStatus.Reddedildi, (await client.DogrulaAsync(kod, "1.1.0")).Status);
             Assert.Null(PelralixTokenStorage.LoadDecrypted<PelralixLicenseInfo>(kod));
 
             var yok = await client.DogrulaAsync(kod, "1.1.0");

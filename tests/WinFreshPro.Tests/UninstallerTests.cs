@@ -87,6 +87,7 @@ namespace WinFreshPro.Tests
             Plant(Path.Combine(roaming, "Pub" + tag, "Demo" + tag));
             var byPublisher = Path.Combine(roaming, "Pub" + tag);
             var orphan = Plant(Path.Combine(local, "Orphan" + tag));
+            Plant(Path.Combine(local, "Windows Media Player " + tag));
             var empty = Path.Combine(roaming, "Empty" + tag);
             Directory.CreateDirectory(empty);
             var app = new AppEntry { DisplayName = "Demo" + tag + " 2.1 (x64)", Publisher = "Pub" + tag, InstallLocation = loc, RegKeyPath = "", Hive = "HKCU" };

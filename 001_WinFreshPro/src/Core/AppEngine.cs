@@ -88,7 +88,8 @@ namespace WinFreshPro.Core
             }
             try
             {
-                var psi = new ProcessStartInfo(path, args) { UseShellExecute = false };
+                // Kabuk üzerinden başlatılır: yönetici isteyen kaldırıcılar için Windows yükseltme sorar.
+                var psi = new ProcessStartInfo(path, args) { UseShellExecute = true };
                 if (hasDir) psi.WorkingDirectory = Path.GetDirectoryName(path) ?? "";
                 proc = Process.Start(psi);
                 return true;
@@ -162,6 +163,8 @@ namespace WinFreshPro.Core
                     {
                         if ((d.Attributes & FileAttributes.ReparsePoint) != 0) continue;
                         if (ProtectedFolderNames.Contains(d.Name.ToLowerInvariant()) || d.Name.StartsWith(".")) continue;
+                        // "Windows Mail", "USOShared" gibi Windows'un kendi klasörleri.
+                        if (d.Name.StartsWith("windows", StringComparison.OrdinalIgnoreCase) || d.Name.StartsWith("uso", StringComparison.OrdinalIgnoreCase)) continue;
                         if (!IsDeletable(d.FullName)) continue;
                         if (installed.Any(a => Claims(a, d.FullName))) continue;
                         if (found.Any(f => f.FullPath.Equals(d.FullName, StringComparison.OrdinalIgnoreCase))) continue;

@@ -179,14 +179,14 @@ namespace WinFreshPro.Core
                 catch { }
             }
             ScanHive("HKCU", AppPathsUser, Registry.CurrentUser);
-            ScanHive("HKLM", AppPathsMachine, Registry.LocalMachine);
+            ScanHive("HKLM", AppPathsMachine, RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32));
         }
 
         private static void ScanSharedDlls(List<RegIssue> issues, bool isAdmin)
         {
             try
             {
-                using var key = Registry.LocalMachine.OpenSubKey(SharedDlls);
+                using var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(SharedDlls);
                 if (key == null) return;
                 foreach (var name in key.GetValueNames())
                 {
@@ -234,6 +234,8 @@ namespace WinFreshPro.Core
 
                             var pathPart = AppEngine.ParseUninstallCommand(uninst).Item1;
                             if (string.IsNullOrWhiteSpace(pathPart)) continue;
+                            // A bare name such as "rundll32.exe" is found by Windows on its search path.
+                            if (pathPart.IndexOfAny(new[] { '\\', '/', ':' }) < 0) continue;
                             // msiexec çağrıları atla
                             if (pathPart.ToLowerInvariant().Contains("msiexec") || pathPart.ToLowerInvariant().Contains("msi.dll")) continue;
                             if (IsProtectedRegPath(hive, subRoot + "\\" + sub, uninst)) continue;

@@ -39,8 +39,8 @@ namespace WinFreshPro.Core
             {
                 "Dark" => new Dictionary<string, string>
                 {
-                    ["Brush.Card"] = "#1F2430",
-                    ["Brush.Text"] = "#E6E8EC",
+                    ["Brush.Card"] = "#9AA1AD",
+                    ["Brush.Text"] = "#262B35",
                     ["Brush.Subtle"] = "#9AA3B2",
                     ["Brush.Badge"] = "#3A4150",
                     ["Brush.Accent"] = "#5B9CFF",

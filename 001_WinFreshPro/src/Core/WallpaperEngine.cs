@@ -128,7 +128,8 @@ namespace WinFreshPro.Core
                 if (!Directory.Exists(dir)) continue;
                 try
                 {
-                    foreach (var file in Directory.EnumerateFiles(dir, "*.theme"))
+                    // Kullanıcının tema paketleri kendi alt klasörlerine açılır.
+                    foreach (var file in Directory.EnumerateFiles(dir, "*.theme", dir == dirs[0] ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories))
                     {
                         list.Add(new ThemeItem { Name = Path.GetFileNameWithoutExtension(file), FilePath = file });
                     }

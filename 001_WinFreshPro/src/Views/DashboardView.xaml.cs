@@ -131,7 +131,7 @@ namespace WinFreshPro.Views
 
 
 
-        private void BtnEmpty_Click(object sender, RoutedEventArgs e)
+        private async void BtnEmpty_Click(object sender, RoutedEventArgs e)
         {
             var (rb, items) = Util.RecycleBinInfo();
             // The count is read again at click time, so an already-empty bin only shows a notice
@@ -141,7 +141,7 @@ namespace WinFreshPro.Views
             // anything.
             if (MessageBox.Show($"{items} öğe ({Util.Human(rb)}) kalıcı olarak silinsin mi?",
                 "Kutuyu boşalt", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
-            Task.Run(() => Util.EmptyRecycleBin());
+            await Task.Run(() => Util.EmptyRecycleBin());
             Util.Log("DASHBOARD", "Kutu boşaltıldı (" + Util.Human(rb) + ")");
             Refresh();
             Nav.SetStatus("Geri dönüşüm kutusu boşaltıldı");

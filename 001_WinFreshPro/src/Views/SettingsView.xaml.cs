@@ -54,6 +54,8 @@ public partial class SettingsView : UserControl
       _wired = true;
     }
 
+    // The folder box is filled first: checking the box saves, and would save an empty folder.
+    TxtDefaultFolder.Text = _s.VarsayilanKlasor;
     ChkPermanent.IsChecked = _s.KaliciSil;
     // A new list is bound each time because a plain List raises no change events; a new instance
     // forces the ListBox to refresh.
@@ -61,7 +63,6 @@ public partial class SettingsView : UserControl
     GainTxt.Text = Util.Human(_s.ToplamKazancaBayt);
     LastCleanTxt.Text = "Son temizlik: " + (_s.SonTemizlik ?? "—");
     LstLog.ItemsSource = Util.ReadLogTail(120);
-    TxtDefaultFolder.Text = _s.VarsayilanKlasor;
     CmbSettingsDil.ItemsSource = Loc.Languages;
     CmbSettingsDil.SelectedValuePath = "Key";
     // Selection matches the Key member of each language item against the normalized stored value.

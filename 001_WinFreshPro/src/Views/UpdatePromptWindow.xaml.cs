@@ -94,9 +94,13 @@ namespace WinFreshPro.Views
             }
             catch (OperationCanceledException)
             {
-                // Cancellation ends the dialog as declined instead of showing an error.
-                this.DialogResult = false;
-                this.Close();
+                // Cancellation ends the dialog as declined instead of showing an error; the ✕ has
+                // already closed it (OnClosed disposes).
+                if (!_disposed)
+                {
+                    this.DialogResult = false;
+                    this.Close();
+                }
             }
             catch (Exception ex)
             {

@@ -64,8 +64,13 @@ namespace PELRALIX.Client.Sdk.License
                         return CevrimdisiSonuc(kayitli);
                     }
                     var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    // An answer that can't be read (a proxy's error page) counts as unreachable too.
                     try { dto = PelralixTokenStorage.DeserializeObject<LicenseApiDto>(json); }
                     catch { dto = null; }
+                    if (dto == null)
+                    {
+                        return CevrimdisiSonuc(kayitli);
+                    }
                 }
             }
             catch (Exception)
@@ -73,16 +78,20 @@ namespace PELRALIX.Client.Sdk.License
                 return CevrimdisiSonuc(kayitli);
             }
 
-            if (dto == null || !dto.GecerliMi)
+            if (!dto.GecerliMi)
             {
-                // A refused key leaves no licence behind that could count offline.
-                PelralixTokenStorage.Clear(uygulamaKodu);
+                // A refused stored key leaves no licence behind that could count offline; a wrong
+                // key typed in leaves the stored licence alone.
+                if (anahtar == kayitli?.LisansAnahtari)
+                {
+                    PelralixTokenStorage.Clear(uygulamaKodu);
+                }
                 return new PelralixLicenseCheckResult
                 {
                     IsValid = false,
                     Status = PelralixLicenseStatus.Reddedildi,
                     LisansTuru = "Ucretsiz",
-                    Message = !string.IsNullOrWhiteSpace(dto?.Mesaj) ? dto.Mesaj : "Lisans sunucu tarafından reddedildi."
+                    Message = !string.IsNullOrWhiteSpace(dto.Mesaj) ? dto.Mesaj : "Lisans sunucu tarafından reddedildi."
                 };
             }
 

@@ -1,4 +1,5 @@
 using PELRALIX.Client.Sdk.Models;
+using PELRALIX.Client.Sdk.Sponsor;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -267,6 +268,8 @@ namespace PELRALIX.Client.Sdk.UI
             var hedefAdresi = _sponsorData.HedefBaglanti;
             if (!string.IsNullOrWhiteSpace(hedefAdresi) && Uri.TryCreate(hedefAdresi, UriKind.Absolute, out var uri))
             {
+                // The click counter is reported without waiting; failures are swallowed there.
+                _ = new PelralixSponsorClient().BildirTiklamaAsync(_sponsorData.KampanyaId);
                 try
                 {
                     var psi = new ProcessStartInfo
