@@ -117,19 +117,19 @@ namespace WinFreshPro.Core
         public static List<ThemeItem> GetInstalledThemes()
         {
             var list = new List<ThemeItem>();
-            var dirs = new[]
+            var sources = new[]
             {
-                Path.Combine(Windir, "Resources", "Themes"),
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Windows", "Themes")
+                (Dir: Path.Combine(Windir, "Resources", "Themes"), Option: SearchOption.TopDirectoryOnly),
+                // Kullanıcının tema paketleri kendi alt klasörlerine açılır.
+                (Dir: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Windows", "Themes"), Option: SearchOption.AllDirectories)
             };
 
-            foreach (var dir in dirs)
+            foreach (var (dir, option) in sources)
             {
                 if (!Directory.Exists(dir)) continue;
                 try
                 {
-                    // Kullanıcının tema paketleri kendi alt klasörlerine açılır.
-                    foreach (var file in Directory.EnumerateFiles(dir, "*.theme", dir == dirs[0] ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories))
+                    foreach (var file in Directory.EnumerateFiles(dir, "*.theme", option))
                     {
                         list.Add(new ThemeItem { Name = Path.GetFileNameWithoutExtension(file), FilePath = file });
                     }
