@@ -179,8 +179,10 @@ namespace WinFreshPro
                             if (result == MessageBoxResult.Yes)
                             {
                                 // Failure to open the page is ignored; the app still shuts down
-                                // below.
-                                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = status.YonlendirmeUrl, UseShellExecute = true }); } catch {}
+                                // below. Only web addresses go to the shell, which would run a
+                                // file or program link as well.
+                                if (Uri.TryCreate(status.YonlendirmeUrl, UriKind.Absolute, out var sayfa) && (sayfa.Scheme == Uri.UriSchemeHttp || sayfa.Scheme == Uri.UriSchemeHttps))
+                                    try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = status.YonlendirmeUrl, UseShellExecute = true }); } catch {}
                             }
                         }
                         else

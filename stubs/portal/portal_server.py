@@ -137,8 +137,10 @@ class Handler(BaseHTTPRequestHandler):
         if not c:
             self.send_json({"aktifKampanyaVarMi": False})
             return
-        self.send_json({"aktifKampanyaVarMi": True, "kampanyaId": c["kampanyaId"], "gorselBase64": self.placeholder,
-                        "videoMu": False, "gosterimSuresi": c["gosterimSuresi"], "hedefBaglanti": c["hedefBaglanti"]})
+        video = c.get("videoMu", False)   # a video campaign sends its medyaUrl and no image
+        self.send_json({"aktifKampanyaVarMi": True, "kampanyaId": c["kampanyaId"], "gorselBase64": None if video else self.placeholder,
+                        "videoMu": video, "medyaUrl": c.get("medyaUrl"), "gosterimSuresi": c["gosterimSuresi"],
+                        "hedefBaglanti": c["hedefBaglanti"]})
 
 
 def main():

@@ -131,6 +131,14 @@ namespace WinFreshPro.Tests
             var onbellek = await new PelralixSponsorClient(url).GetirAktifSponsorAsync(kod, false);
             Assert.Equal(("ornek-kampanya-1", gorsel, 5), (onbellek.KampanyaId, onbellek.YerelGorselYolu, onbellek.GosterimSuresi));
 
+            // A new video campaign has no image of its own, so the previous campaign's is not shown.
+            using (var video = new PortalStandIn("{\"sonSurum\": {\"paketDosyasi\": \"paket-1.2.0.msi\"}, \"kampanya\": {\"kampanyaId\": \"video-1\", " +
+                "\"videoMu\": true, \"medyaUrl\": \"https://portal.example/tanitim.mp4\", \"gosterimSuresi\": 5, \"hedefBaglanti\": \"https://portal.example/sponsor\"}}"))
+            {
+                var yeni = await new PelralixSponsorClient(video.BaseUrl).GetirAktifSponsorAsync(kod, false);
+                Assert.Equal(("video-1", null), (yeni.KampanyaId, yeni.YerelGorselYolu));
+            }
+
             using (var bos = new PortalStandIn("{\"sonSurum\": {\"paketDosyasi\": \"paket-1.2.0.msi\"}, \"kampanya\": null}"))
                 Assert.Null(await new PelralixSponsorClient(bos.BaseUrl).GetirAktifSponsorAsync(kod, false));
             Assert.False(File.Exists(dat) || File.Exists(gorsel));

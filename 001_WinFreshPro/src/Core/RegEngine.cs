@@ -20,10 +20,10 @@ namespace WinFreshPro.Core
         public string ValueName = "";                 // Silinecek değerin adı
         public required string Display { get; init; }
         /// <summary>
-        /// True only for the exact tag "HKLM"; FixAsync skips such issues when not running as
-        /// administrator.
+        /// True for the machine tags "HKLM" and "HKLM64"; FixAsync skips such issues when not
+        /// running as administrator.
         /// </summary>
-        public bool AdminRequired => Hive == "HKLM";
+        public bool AdminRequired => Hive == "HKLM" || Hive == "HKLM64";
     }
 
     /// <summary>

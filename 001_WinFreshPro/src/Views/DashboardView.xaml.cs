@@ -142,9 +142,11 @@ namespace WinFreshPro.Views
             if (MessageBox.Show($"{items} öğe ({Util.Human(rb)}) kalıcı olarak silinsin mi?",
                 "Kutuyu boşalt", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
             await Task.Run(() => Util.EmptyRecycleBin());
-            Util.Log("DASHBOARD", "Kutu boşaltıldı (" + Util.Human(rb) + ")");
+            // EmptyRecycleBin only logs its failures, so success is read from what is left.
+            var bos = Util.RecycleBinInfo().items == 0;
+            Util.Log("DASHBOARD", (bos ? "Kutu boşaltıldı (" : "Kutu boşaltılamadı (") + Util.Human(rb) + ")");
             Refresh();
-            Nav.SetStatus("Geri dönüşüm kutusu boşaltıldı");
+            Nav.SetStatus(bos ? "Geri dönüşüm kutusu boşaltıldı" : "Geri dönüşüm kutusu boşaltılamadı");
         }
 
         private void BtnGoClean_Click(object sender, RoutedEventArgs e) => Nav.Go("clean");

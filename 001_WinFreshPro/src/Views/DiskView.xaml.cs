@@ -71,7 +71,7 @@ namespace WinFreshPro.Views
             // This signals any earlier scan to stop before a new token is issued, so two scans do
             // not share one token.
             _cts?.Cancel();
-            _cts = new CancellationTokenSource();
+            var cts = _cts = new CancellationTokenSource();
             // The root is captured once, so the status texts name the same path even if the
             // selection changes during the scan.
             var root = RootPath;
@@ -103,9 +103,10 @@ namespace WinFreshPro.Views
                 LblScanState.Text = "Analiz tamamlandı";
                 Nav.SetStatus($"Disk analizi: {root} → {Util.Human(r.TotalBytes)}, {r.FileCount:N0} dosya");
             }
-            catch (OperationCanceledException) { LblScanState.Text = "Analiz iptal edildi"; }
+            // A scan replaced by a newer one (a drill-down started meanwhile) leaves the state to it.
+            catch (OperationCanceledException) { if (cts == _cts) LblScanState.Text = "Analiz iptal edildi"; }
             catch (Exception ex) { MessageBox.Show("Analiz hatası: " + ex.Message, "Disk Analizi", MessageBoxButton.OK, MessageBoxImage.Error); LblScanState.Text = "Hata"; }
-            finally { SetBusy(false); }
+            finally { if (cts == _cts) SetBusy(false); }
         }
 
         // Düğümü liste satırına çevirir

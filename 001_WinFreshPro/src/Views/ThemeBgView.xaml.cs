@@ -197,9 +197,12 @@ public partial class ThemeBgView : UserControl
         if (!string.IsNullOrWhiteSpace(_currentWallpaper) && System.IO.File.Exists(_currentWallpaper))
         {
             var fit = (CmbFit.SelectedItem as ComboBoxItem)?.Tag is WallpaperFit f ? f : WallpaperFit.Fill;
-            WallpaperEngine.SetWallpaper(_currentWallpaper, fit);
-            TbStatus.Text = $"✔ Sığdırma modu uygulandı: {fit}";
-            Nav.SetStatus($"Duvar kağıdı sığdırma modu: {fit}");
+            if (WallpaperEngine.SetWallpaper(_currentWallpaper, fit))
+            {
+                TbStatus.Text = $"✔ Sığdırma modu uygulandı: {fit}";
+                Nav.SetStatus($"Duvar kağıdı sığdırma modu: {fit}");
+            }
+            else TbStatus.Text = "✖ Uygulanamadı.";
         }
     }
 

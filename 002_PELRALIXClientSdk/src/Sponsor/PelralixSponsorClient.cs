@@ -102,8 +102,8 @@ namespace PELRALIX.Client.Sdk.Sponsor
                 catch (Exception) { }
             }
 
-            // If both sources fail, any file already at the path is reused, whichever earlier sync
-            // wrote it.
+            // If both sources fail, a file already at the path is reused. The caller deletes the
+            // files of another campaign first, so only this campaign's earlier image is reused.
             if (File.Exists(targetPath))
             {
                 return targetPath;
@@ -178,6 +178,12 @@ namespace PELRALIX.Client.Sdk.Sponsor
                              !string.IsNullOrWhiteSpace(freshData.MobilDikeyMedyaUrl) || !string.IsNullOrWhiteSpace(freshData.MobilDikeyGorselBase64)))
                         {
                             freshData.SonSenkronizasyonUtc = DateTime.UtcNow;
+
+                            // Another campaign's images must not stand in for this one's media.
+                            if (cachedData == null || !string.Equals(cachedData.KampanyaId?.ToString(), freshData.KampanyaId?.ToString(), StringComparison.Ordinal))
+                            {
+                                try { File.Delete(localImgPath); File.Delete(localPortraitPath); } catch { }
+                            }
 
                             // Görsel Senkronizasyonu (16:9 Yatay PC Görseli)
                             bool landscapeNeedsDownload = cachedData == null || 

@@ -81,7 +81,10 @@ namespace PELRALIX.Client.Sdk.Telemetry
                 // ExceptionObject can be a non-Exception object. Such objects are not reported.
                 if (e.ExceptionObject is Exception ex)
                 {
-                    HataGonderCore(ex, "AppDomain-Unhandled", e.IsTerminating);
+                    // A terminating process waits for the post (bounded by the client timeout),
+                    // or the crash report would be lost with the process.
+                    var gonderim = HataGonderCore(ex, "AppDomain-Unhandled", e.IsTerminating);
+                    if (e.IsTerminating) gonderim.Wait();
                 }
             }
             catch { }
@@ -119,12 +122,12 @@ namespace PELRALIX.Client.Sdk.Telemetry
         }
 
         /// <summary>
-        /// Runs on the thread pool without being awaited, so the event handler returns at once.
-        /// isTerminating travels only as fixed JSON text in EkBilgiJson.
+        /// Runs on the thread pool, so the event handler returns at once unless it waits on the
+        /// returned task. isTerminating travels only as fixed JSON text in EkBilgiJson.
         /// </summary>
-        private static void HataGonderCore(Exception ex, string modulAdi, bool isTerminating)
+        private static Task HataGonderCore(Exception ex, string modulAdi, bool isTerminating)
         {
-            _ = Task.Run(async () =>
+            return Task.Run(async () =>
             {
                 await HataBildirAsync(ex, modulAdi, isTerminating ? "{\"isTerminating\":true}" : "{\"isTerminating\":false}");
             });

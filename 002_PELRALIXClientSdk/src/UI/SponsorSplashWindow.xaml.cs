@@ -266,7 +266,9 @@ namespace PELRALIX.Client.Sdk.UI
         private void OnMedyaClicked(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             var hedefAdresi = _sponsorData.HedefBaglanti;
-            if (!string.IsNullOrWhiteSpace(hedefAdresi) && Uri.TryCreate(hedefAdresi, UriKind.Absolute, out var uri))
+            // Only web addresses are opened; the shell would run a file or program link as well.
+            if (!string.IsNullOrWhiteSpace(hedefAdresi) && Uri.TryCreate(hedefAdresi, UriKind.Absolute, out var uri) &&
+                (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
             {
                 // The click counter is reported without waiting; failures are swallowed there.
                 _ = new PelralixSponsorClient().BildirTiklamaAsync(_sponsorData.KampanyaId);
