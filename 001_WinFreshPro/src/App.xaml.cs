@@ -83,10 +83,10 @@ namespace WinFreshPro
                 // the dialog. Shutdown follows however the dialog is closed.
                 Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
                 {
-                    var win2 = new Views.BetaExpiredWindow();
+                    var betaWin = new Views.BetaExpiredWindow();
                     var owner = MainWindow;
-                    if (owner != null && owner.IsLoaded) win2.Owner = owner;
-                    win2.ShowDialog();
+                    if (owner != null && owner.IsLoaded) betaWin.Owner = owner;
+                    betaWin.ShowDialog();
                     Shutdown();
                 }));
             }
@@ -297,10 +297,10 @@ namespace WinFreshPro
                         {
                             // Build metadata is dropped, e.g. "1.2.3+abc" gives "1.2.3"; a part
                             // that does not parse falls back to the assembly version.
-                            var iPlus = ver.Split('+')[0].Trim();
-                            if (System.Version.TryParse(iPlus, out _))
+                            var cleanVersion = ver.Split('+')[0].Trim();
+                            if (System.Version.TryParse(cleanVersion, out _))
                             {
-                                _version = iPlus;
+                                _version = cleanVersion;
                                 return _version;
                             }
                         }

@@ -8,7 +8,7 @@ namespace WinFreshPro.Views;
 
 public partial class ConfirmWindow
 {
-    private sealed class RowRow
+    private sealed class Row
     {
         public string No { get; set; } = "";
         public string SizeText { get; set; } = "";
@@ -28,7 +28,7 @@ public partial class ConfirmWindow
         Headline.Text = headline;
         SummaryTb.Text = summary;
         ChkPermanent.IsChecked = permanentDefault;
-        var rows = items.Select((it, i) => new RowRow
+        var rows = items.Select((it, i) => new Row
         {
             No = (i + 1).ToString(),
             SizeText = it.Size is > 0 ? Util.Human(it.Size.Value) : "-",

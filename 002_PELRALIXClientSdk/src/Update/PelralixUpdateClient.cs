@@ -158,11 +158,10 @@ namespace PELRALIX.Client.Sdk.Update
             }
             catch (Exception ex)
             {
-                var safeVer2 = (yeniSurum ?? "").Replace("\\", "").Replace("\"", "");
                 await PELRALIX.Client.Sdk.Telemetry.PelralixTelemetryClient.HataBildirAsync(
                     new InvalidOperationException($"[UPDT-DOWNLOAD-ERR] Güncelleme indirme hatası ({uygulamaKodu} v{yeniSurum}): {ex.Message}", ex),
                     "PelralixUpdateClient:UPDT-DOWNLOAD-ERR",
-                    $"{{\"hataKodu\":\"UPDT-DOWNLOAD-ERR\",\"hedefSurum\":\"{safeVer2}\"}}").ConfigureAwait(false);
+                    $"{{\"hataKodu\":\"UPDT-DOWNLOAD-ERR\",\"hedefSurum\":\"{safeSurum}\"}}").ConfigureAwait(false);
                 return null;
             }
         }
