@@ -126,7 +126,7 @@ public partial class MainWindow : Window
     {
         // Selecting the sidebar item routes through SideNav_SelectionChanged and keeps the
         // highlight in sync. Setting Host directly is used only when no item is tagged "settings".
-        if (SideNav.Items.OfType<ListBoxItem>().FirstOrDefault(i => i.Tag as string == "settings") is var item && item != null) item.IsSelected = true;
+        if (SideNav.Items.OfType<ListBoxItem>().FirstOrDefault(i => i.Tag as string == "settings") is ListBoxItem item) item.IsSelected = true;
         else Host.Content = PageOf("settings");
     }
 

@@ -136,7 +136,7 @@ namespace WinFreshPro.Core
             Id = id,
             Title = $"{title} Önbelleği",
             Category = "Tarayıcılar",
-            Desc = $"Web tarayıcı önbellek klasörleri",
+            Desc = "Web tarayıcı önbellek klasörleri",
             Kind = RuleKind.FolderContents,
             DefaultChecked = checkbox,
             PathProvider = () =>
@@ -229,14 +229,14 @@ namespace WinFreshPro.Core
                     Path.Combine(LocalAppData, @"BraveSoftware\Brave-Browser\User Data")
                 };
                 var paths = new List<string>();
-                foreach (var row in roots)
+                foreach (var root in roots)
                 {
-                    if (!Directory.Exists(row)) continue;
+                    if (!Directory.Exists(root)) continue;
                     var profiles = new List<string> { "Default" };
                     for (int k = 1; k <= 10; k++) profiles.Add($"Profile {k}");
                     foreach (var p in profiles)
                     {
-                        var target = Path.Combine(row, p);
+                        var target = Path.Combine(root, p);
                         if (Directory.Exists(target)) paths.Add(target);
                     }
                 }
@@ -266,14 +266,14 @@ namespace WinFreshPro.Core
                     Path.Combine(LocalAppData, @"BraveSoftware\Brave-Browser\User Data")
                 };
                 var paths = new List<string>();
-                foreach (var row in roots)
+                foreach (var root in roots)
                 {
-                    if (!Directory.Exists(row)) continue;
+                    if (!Directory.Exists(root)) continue;
                     var profiles = new List<string> { "Default" };
                     for (int k = 1; k <= 10; k++) profiles.Add($"Profile {k}");
                     foreach (var p in profiles)
                     {
-                        var target = Path.Combine(row, p);
+                        var target = Path.Combine(root, p);
                         if (Directory.Exists(target)) paths.Add(target);
                     }
                 }
@@ -320,7 +320,7 @@ namespace WinFreshPro.Core
                     // results. Their outcome reaches the caller only through the status reported
                     // on the next line.
                     if (res.Items.Count > 0) results.Add(res);
-                    progress?.Report((rule.Id, (res.AdminBlocked ? "Yönetici gerekli" : res.Error != null ? "Hata: " + res.Error : res.TotalSize == 0 ? "-" : Util.Human(res.TotalSize)) ?? ""));
+                    progress?.Report((rule.Id, (res.AdminBlocked ? "Yönetici gerekli" : res.Error != null ? "Hata: " + res.Error : res.TotalSize == 0 ? "-" : Util.Human(res.TotalSize))));
                 }
                 return results;
             }, token);
@@ -541,11 +541,10 @@ namespace WinFreshPro.Core
                             }
                             else
                             {
-                                long bin = res.TotalSize;
                                 // Freed space is the scanned size minus what is left, floored at
                                 // zero in case the bin grew. For example, 500 MB scanned and 120
                                 // MB left records 380 MB freed.
-                                long freed = Math.Max(0, bin - remBytes);
+                                long freed = Math.Max(0, res.TotalSize - remBytes);
                                 report.TotalFreedBytes += freed;
                                 report.TotalFailedFiles += remItems;
                                 report.FailedItems.Add(new FailedCleanItem

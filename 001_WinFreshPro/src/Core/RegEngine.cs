@@ -305,7 +305,7 @@ namespace WinFreshPro.Core
 
                     // The protection test is repeated here because the list comes from the caller
                     // and need not have passed through a scan.
-                    if (IsProtectedRegPath(issue.Hive, issue.RegPath, issue.ValueName ?? ""))
+                    if (IsProtectedRegPath(issue.Hive, issue.RegPath, issue.ValueName))
                     {
                         done++;
                         continue;
@@ -317,9 +317,9 @@ namespace WinFreshPro.Core
                         using var key = root.OpenSubKey(issue.RegPath, true);
                         // The value is re-checked, so one already gone is neither an error nor
                         // counted as fixed.
-                        if (key != null && key.GetValueNames().Contains(issue.ValueName!))
+                        if (key != null && key.GetValueNames().Contains(issue.ValueName))
                         {
-                            key.DeleteValue(issue.ValueName!, false);
+                            key.DeleteValue(issue.ValueName, false);
                             fixedCount++;
                         }
                         done++;

@@ -97,9 +97,7 @@ namespace WinFreshPro.Views
             {
                 // The launch runs off the UI thread; its out values are packed into the returned
                 // tuple.
-                Process? p;
-                string err;
-                return (AppEngine.LaunchUninstall(app, out p, out err), p, err);
+                return (AppEngine.LaunchUninstall(app, out Process? p, out string err), p, err);
             });
 
             Util.Log("APP", ok ? "Kaldırıcı başlatıldı: " + app.DisplayName :

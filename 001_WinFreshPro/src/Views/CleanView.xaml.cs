@@ -132,8 +132,7 @@ public partial class CleanView : UserControl
                 var row = AllRows().FirstOrDefault(r => r.Rule.Id == t.RuleId);
                 Nav.SetStatus($"Taranıyor: {row?.Title ?? t.RuleId} — {t.Status}");
             });
-            Func<bool> isAdm = () => Util.IsAdministrator;
-            var results = await JunkEngine.ScanAllAsync(rules, isAdm, prog, _cts.Token);
+            var results = await JunkEngine.ScanAllAsync(rules, () => Util.IsAdministrator, prog, _cts.Token);
             _lastResults = results;
             // Recorded only after a successful scan. Cancel or error keeps the previous ids and
             // results, so Clean stays tied to the last completed scan.

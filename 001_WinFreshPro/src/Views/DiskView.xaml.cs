@@ -44,14 +44,14 @@ namespace WinFreshPro.Views
         private void FillDrives()
         {
             // Önceki seçimi aklında tut (ComboBox'u yeniden doldurunca gidiyor)
-            var keep = (CmbDrive.SelectedValue as string);
+            var keep = CmbDrive.SelectedValue as string;
             CmbDrive.Items.Clear();
             foreach (var v in Util.ListVolumes())
             {
                 string title;
                 // VolumeLabel is read only when IsReady, because reading it on a drive that is not
                 // ready throws. Any other failure falls back to a generic title.
-                try { var di = new System.IO.DriveInfo(v.volume); if (di == null) throw new InvalidOperationException(); var kind = di.DriveType switch { System.IO.DriveType.Fixed => "Yerel Disk", System.IO.DriveType.Removable => "Çıkarılabilir Disk", System.IO.DriveType.CDRom => "CD/DVD Sürücü", System.IO.DriveType.Network => "Ağ Sürücüsü", System.IO.DriveType.Ram => "RAM Disk", _ => "Sürücü" }; var lbl = di.IsReady ? (di.VolumeLabel ?? "") : ""; title = string.IsNullOrWhiteSpace(lbl) ? kind + " (" + v.volume + ")" : lbl + " (" + v.volume + ")"; }
+                try { var di = new System.IO.DriveInfo(v.volume); var kind = di.DriveType switch { System.IO.DriveType.Fixed => "Yerel Disk", System.IO.DriveType.Removable => "Çıkarılabilir Disk", System.IO.DriveType.CDRom => "CD/DVD Sürücü", System.IO.DriveType.Network => "Ağ Sürücüsü", System.IO.DriveType.Ram => "RAM Disk", _ => "Sürücü" }; var lbl = di.IsReady ? (di.VolumeLabel ?? "") : ""; title = string.IsNullOrWhiteSpace(lbl) ? kind + " (" + v.volume + ")" : lbl + " (" + v.volume + ")"; }
                 catch { title = "Sürücü (" + v.volume + ")"; }
                 var sub = Util.Human(v.free) + " boş; " + Util.Human(v.total) + " toplam";
                 CmbDrive.Items.Add(new DriveItem { Volume = v.volume, Title = title, Sub = sub });

@@ -200,13 +200,11 @@ namespace WinFreshPro.Views
             var paths = victims.Select(v => v.Path).ToList();
             // Deletion runs off the UI thread, so the window stays responsive during large
             // deletes.
-            var result = await System.Threading.Tasks.Task.Run(() =>
+            var (success, error) = await System.Threading.Tasks.Task.Run(() =>
             {
                 bool ok = WinFreshPro.Core.Util.DeletePaths(paths, dlg.Permanent, out string err);
                 return (ok, err);
             });
-            bool success = result.ok;
-            string error = result.err;
 
             WinFreshPro.Core.Util.Log("DUPE", success ? $"{paths.Count} kopya dosya silindi" : "Silme hatası: " + error);
             System.Windows.MessageBox.Show(success ? $"{paths.Count} dosya silindi." : "Silme hatası: " + error,

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using WinFreshPro.Core;
-using EnvKind = System.Environment.SpecialFolder;
 
 namespace WinFreshPro.Views;
 
@@ -140,7 +139,7 @@ public partial class SettingsView : UserControl
   {
     string? path = TxtDefaultFolder.Text.Trim();
     if (string.IsNullOrWhiteSpace(path))
-      path = Environment.GetFolderPath(EnvKind.Personal);
+      path = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
     Util.OpenFolder(path);
   }
 }

@@ -56,10 +56,9 @@ public partial class StartupView : UserControl
       return;
     (bool ok, string msg) = await Task.Run(() =>
     {
-      string? m;
       // This runs on a worker thread so the UI stays responsive. The tuple carries the out
       // message, and null becomes "".
-      bool o = StartupEngine.Toggle(it, out m);
+      bool o = StartupEngine.Toggle(it, out string? m);
       return (o, m ?? "");
     });
     Util.Log("STARTUP", $"Toggle {it.Name}: {(ok ? "ok" : msg)}");
@@ -68,7 +67,7 @@ public partial class StartupView : UserControl
     // The refresh comes before the status text, so the state shown is reread and found by name. If
     // no entry has that name, it reads "kapalı".
     Refresh();
-    Nav.SetStatus("Başlangıç: " + it.Name + " " + (ok ? "→ " + (_items.FirstOrDefault(x => x.Name == it!.Name)?.Enabled == true ? "aktif" : "kapalı") : "değiştirilemedi"));
+    Nav.SetStatus("Başlangıç: " + it.Name + " " + (ok ? "→ " + (_items.FirstOrDefault(x => x.Name == it.Name)?.Enabled == true ? "aktif" : "kapalı") : "değiştirilemedi"));
   }
 
   private async void BtnDelete_Click(object sender, RoutedEventArgs e)
@@ -81,8 +80,7 @@ public partial class StartupView : UserControl
       return;
     (bool ok, string msg) = await Task.Run(() =>
     {
-      string? m;
-      bool o = StartupEngine.DeleteEntry(it, out m);
+      bool o = StartupEngine.DeleteEntry(it, out string? m);
       return (o, m ?? "");
     });
     Util.Log("STARTUP", $"Sil {it.Name}: {(ok ? "ok" : msg)}");
