@@ -7,7 +7,7 @@ using System.Windows;
 namespace WinFreshPro.Core
 {
     /// <summary>
-    /// Çalışma zamanı dil desteği (Turkish / English / Deutsch) — Bölüm 3.2.1.
+    /// Çalışma zamanı dil desteği (Turkish / English / Deutsch).
     /// XAML içindeki tüm Türkçe metinler StringResources.{lang}.xaml sözlüklerindeki
     /// anahtarlarla {DynamicResource Key} olarak bağlanır; bu sınıf sözlüğü değiştirerek
     /// tüm arayüzü yeniden üretir.

@@ -27,7 +27,7 @@ namespace WinFreshPro.Core
     }
 
     /// <summary>
-    /// Artık kaldırılmış uygulamalara ait ölü kayıt defteri girdileri — Bölüm 2.4.1.
+    /// Artık kaldırılmış uygulamalara ait ölü kayıt defteri girdileri.
     /// </summary>
     public static class RegEngine
     {

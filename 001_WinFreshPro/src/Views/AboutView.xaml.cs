@@ -127,7 +127,7 @@ namespace WinFreshPro.Views
             try
             {
                 var client = new PELRALIX.Client.Sdk.License.PelralixLicenseClient();
-                var result = await client.DogrulaAsync("WINFRESH", App.MevcutSurum, anahtar);
+                var result = await client.DogrulaAsync(App.UygulamaKodu, App.MevcutSurum, anahtar);
 
                 // Stored even when invalid, so after a rejected key the status switches to the
                 // free-version text.

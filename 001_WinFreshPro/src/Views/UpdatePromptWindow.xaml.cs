@@ -69,7 +69,7 @@ namespace WinFreshPro.Views
             {
                 var updateClient = new PelralixUpdateClient(null, null);
                 string msiPath = await updateClient.SessizIndirAsync(
-                    "WINFRESH",
+                    App.UygulamaKodu,
                     _updateResult.YeniSurum,
                     _updateResult.IndirmeJetonu,
                     _updateResult.Sha256Hash,
