@@ -320,7 +320,7 @@ namespace WinFreshPro.Core
                     // results. Their outcome reaches the caller only through the status reported
                     // on the next line.
                     if (res.Items.Count > 0) results.Add(res);
-                    progress?.Report((rule.Id, (res.AdminBlocked ? "Yönetici gerekli" : res.Error != null ? "Hata: " + res.Error : res.TotalSize == 0 ? "-" : Util.Human(res.TotalSize))));
+                    progress?.Report((rule.Id, res.AdminBlocked ? "Yönetici gerekli" : res.Error != null ? "Hata: " + res.Error : res.TotalSize == 0 ? "-" : Util.Human(res.TotalSize)));
                 }
                 return results;
             }, token);
